@@ -1,0 +1,3 @@
+namespace RPLauncher;
+
+public sealed record LaunchProgress(string Stage, string Detail, double? Percent);
