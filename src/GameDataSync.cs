@@ -359,7 +359,7 @@ public static class GameDataSync
         var destination = Path.Combine(configDirectory, "ixdenia-client.properties");
         var content = new System.Text.StringBuilder()
             .AppendLine("# IxdeNia client session. Removed after the game closes.")
-            .AppendLine("site_url=http://site.example:9356")
+            .AppendLine($"site_url={LauncherConfig.ClientSiteUrl}")
             .AppendLine($"server_address=127.0.0.1:{proxyPort}")
             .AppendLine($"game_token={gameToken}")
             .ToString();

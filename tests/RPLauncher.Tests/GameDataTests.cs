@@ -47,6 +47,7 @@ public class GameDataTests
         var text = File.ReadAllText(file);
         Assert.Contains("server_address=127.0.0.1:40123", text);
         Assert.Contains("game_token=token-1", text);
+        Assert.Contains($"site_url={LauncherConfig.ClientSiteUrl}", text);
 
         GameDataSync.RemoveClientSession(gameDirectory);
         Assert.False(File.Exists(file));
