@@ -1,7 +1,8 @@
 /*
- * Talks to the launcher's API server. Every request carries the launcher's user-agent and, after
- * login, the access token. A non-success answer becomes an ApiException whose message can be shown
- * to the user; a failed connection stays an HttpRequestException.
+ * Talks to the launcher's API server: login, the signed manifest, file downloads and the game
+ * session. Every request carries the launcher's user-agent and, after login, the access token. A
+ * non-success answer becomes an ApiException whose message can be shown to the user; a failed
+ * connection stays an HttpRequestException.
  */
 using System.IO;
 using System.Net;
@@ -13,6 +14,8 @@ using System.Text.Json;
 namespace RPLauncher;
 
 public sealed class ApiException(string message, Exception? innerException = null) : Exception(message, innerException);
+
+public sealed record GameSession(string GameToken, string Host, int Port);
 
 public sealed class ApiClient(HttpClient http)
 {
@@ -29,6 +32,9 @@ public sealed class ApiClient(HttpClient http)
 
     public Task<ManifestEnvelope> GetManifestAsync(string accessToken, CancellationToken cancellationToken)
         => SendJsonAsync<ManifestEnvelope>(HttpMethod.Get, "manifest", accessToken, null, cancellationToken);
+
+    public Task<GameSession> CreateGameSessionAsync(string accessToken, CancellationToken cancellationToken)
+        => SendJsonAsync<GameSession>(HttpMethod.Post, "session", accessToken, null, cancellationToken);
 
     /// <summary>Streams the file to <paramref name="destinationPath"/>, reporting bytes so far and the Content-Length.</summary>
     public async Task DownloadFileAsync(

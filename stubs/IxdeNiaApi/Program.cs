@@ -69,6 +69,10 @@ public static class IxdeNiaApiServer
                 : Results.NotFound();
         });
 
+        app.MapPost("/api/session", (HttpRequest request) => Authorized(request)
+            ? Results.Ok(new { gameToken = NewToken(), host = "127.0.0.1", port = ((IPEndPoint)gameServer.LocalEndpoint).Port })
+            : Results.Unauthorized());
+
         return app;
     }
 
