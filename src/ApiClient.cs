@@ -96,7 +96,7 @@ public sealed class ApiClient(HttpClient http)
         throw new ApiException(response.StatusCode switch
         {
             HttpStatusCode.Unauthorized when accessToken is null => "Неверный логин или пароль.",
-            HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden => "Сессия истекла. Войдите снова.",
+            HttpStatusCode.Unauthorized => "Сессия истекла. Войдите снова.",
             HttpStatusCode.NotFound => "Файл не найден на сервере. Попробуйте позже.",
             _ => $"Сервер ответил ошибкой {(int)response.StatusCode}. Попробуйте позже."
         });

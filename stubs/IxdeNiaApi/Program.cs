@@ -31,10 +31,11 @@ public static class IxdeNiaApiServer
         app.Lifetime.ApplicationStopping.Register(gameServer.Stop);
         _ = EchoAsync(gameServer);
 
-        bool Authorized(HttpRequest request) =>
-            request.Headers.Authorization.ToString() is { } header
-            && header.StartsWith("Bearer ", StringComparison.Ordinal)
-            && tokens.ContainsKey(header["Bearer ".Length..]);
+        bool Authorized(HttpRequest request)
+        {
+            var header = request.Headers.Authorization.ToString();
+            return header.StartsWith("Bearer ", StringComparison.Ordinal) && tokens.ContainsKey(header["Bearer ".Length..]);
+        }
 
         app.MapPost("/api/login", (LoginRequest login) =>
         {

@@ -101,9 +101,3 @@ public class JavaResolverTests
         _ => new HttpResponseMessage(HttpStatusCode.NotFound)
     }));
 }
-
-internal sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-{
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        => Task.FromResult(answer(request));
-}
