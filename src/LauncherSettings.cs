@@ -54,10 +54,10 @@ public sealed class LauncherSettings
                     var normalized = settings.Normalize();
                     try
                     {
-                        normalized.Save();
-                        // Other copies are deleted only after Save returned; if Save threw, every
-                        // file stays and the loaded settings are still returned.
-                        foreach (var path in candidatePaths.Where(p => !SamePath(p, FilePath)))
+                        var savedPath = normalized.Save();
+                        // Other copies are deleted only after Save returned, and the copy it wrote
+                        // stays; if Save threw, every file stays and the loaded settings are still returned.
+                        foreach (var path in candidatePaths.Where(p => !SamePath(p, savedPath)))
                             TryDelete(path);
                     }
                     catch (Exception ex)
@@ -81,11 +81,11 @@ public sealed class LauncherSettings
         return defaults;
     }
 
-    public void Save()
+    public string Save()
     {
         var json = JsonSerializer.Serialize(this, JsonOptions);
-        // The first path written successfully ends the loop, so the legacy path is used only when
-        // the local data path fails.
+        // The first path written successfully ends the loop and is returned, so the legacy path is
+        // used only when the local data path fails.
         var paths = new[] { FilePath, LegacyFilePath }
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Distinct(StringComparer.OrdinalIgnoreCase);
@@ -97,7 +97,7 @@ public sealed class LauncherSettings
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 File.WriteAllText(path, json);
-                return;
+                return path;
             }
             catch (Exception ex)
             {
@@ -121,8 +121,10 @@ public sealed class LauncherSettings
         // Zero or negative becomes 4096, then the value is held to 2048–16384; for example 1024
         // becomes 2048 and 32000 becomes 16384.
         MemoryMb = Math.Clamp(MemoryMb <= 0 ? 4096 : MemoryMb, 2048, 16384);
-        // Trailing separators are stripped, so "D:\Games\" is stored as "D:\Games".
+        // Trailing separators are stripped, so "D:\Games\" is stored as "D:\Games"; a drive root
+        // keeps its separator, as a bare "D:" would mean that drive's current folder.
         GameDirectory = string.IsNullOrWhiteSpace(GameDirectory) ? DefaultGameDirectory : GameDirectory.Trim().TrimEnd('\\', '/');
+        if (GameDirectory.EndsWith(':')) GameDirectory += @"\";
         JavaPath = (JavaPath ?? "").Trim();
         return this;
     }

@@ -23,6 +23,27 @@ public class SettingsAndLogTests
     }
 
     [Fact]
+    public void Load_WhenLocalFolderIsNotWritable_KeepsTheLegacyCopyItSavedTo()
+    {
+        File.Delete(LauncherSettings.FilePath);
+        Directory.CreateDirectory(LauncherSettings.FilePath);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(LauncherSettings.LegacyFilePath)!);
+            File.WriteAllText(LauncherSettings.LegacyFilePath, JsonSerializer.Serialize(new { username = "Kept" }));
+
+            LauncherSettings.Load();
+
+            Assert.Contains("\"Kept\"", File.ReadAllText(LauncherSettings.LegacyFilePath));
+        }
+        finally
+        {
+            Directory.Delete(LauncherSettings.FilePath);
+            File.Delete(LauncherSettings.LegacyFilePath);
+        }
+    }
+
+    [Fact]
     public void Load_WithoutAnyCopy_SavesDefaults()
     {
         File.Delete(LauncherSettings.FilePath);
