@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 namespace RPLauncher;
 
 /// <summary>
-/// Fabric 1.20.1: берём Java из настроек или из папки runtime; иначе скачиваем Java 17 (Adoptium) в runtime/java17.
+/// Forge 1.20.1: берём Java из настроек или из папки runtime; иначе скачиваем Java 17 (Adoptium) в runtime/java17.
 /// </summary>
 public static class JavaResolver
 {
@@ -107,7 +107,7 @@ public static class JavaResolver
 
 			if (major > 0)
 			{
-				Log.Warn($"Java {major} из настроек не подходит для установки компонентов, ищем Java 17.", null);
+				Log.Warn($"Java {major} из настроек не подходит для установки компонентов, ищем Java 17.");
 			}
 		}
 
